@@ -66,17 +66,17 @@ namespace HexDwlTool
                         {
                             foreach (string newPortname in newPortnames)
                             {
-                                bool dummy = false;
+                                bool known = false;
 
                                 foreach (string oldPortname in portnames)
                                 {
                                     if ((newPortname != null) && (newPortname.Equals(oldPortname)))
                                     {
-                                        dummy = true;
+                                        known = true;
                                         break;
                                     }
                                 }
-                                if (!dummy)
+                                if (!known)
                                 {
                                     portname = newPortname;
                                     break;
