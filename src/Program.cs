@@ -227,8 +227,7 @@ namespace HexDwlTool
                             {
                                 Console.Write("f");
                                 string strSend = srecfile.ReadLine() + '\r';
-                                byte[] dummy = Encoding.ASCII.GetBytes(strSend);
-                                datain = PCUSBObject.WaitForData(dummy, 5000);
+                                datain = PCUSBObject.WaitForData(Encoding.ASCII.GetBytes(strSend), 5000);
                                 
                             }
                             statemachine++;
@@ -246,8 +245,7 @@ namespace HexDwlTool
                                 {
                                     Console.Write("f");
                                     string strSend = srecfile.ReadLine() + '\r';
-                                    byte[] dummy = Encoding.ASCII.GetBytes(strSend);
-                                    datain = PCUSBObject.WaitForData(dummy, 5000);
+                                    datain = PCUSBObject.WaitForData(Encoding.ASCII.GetBytes(strSend), 5000);
                                 }
                                 
                             }
